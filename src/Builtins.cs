@@ -365,12 +365,12 @@ namespace Concat
         /// </summary>
         public dynamic send(object obj, IEnumerable<dynamic> args, Symbol message)
         {
-            var argTypes = Util.map(Util.map((dynamic arg) => ((object)arg).GetType(), args),
+            var argTypes = Util.map(Util.map(args, (dynamic arg) => ((object)arg).GetType()),
                                     (Type type) => type == typeof(Int64) ? typeof(int) : type).ToArray();
 
             MethodInfo minfo = ((object)obj).GetType().GetMethod(message.sym, argTypes);
 
-            var argv = (Util.map(args, (object arg) => arg.GetType() == typeof(Int64) ? (object)(int)((Int64)arg) : arg)).ToArray();
+            var argv = (Util.map(args, (dynamic arg) => ((object)arg).GetType() == typeof(Int64) ? (object)(int)((Int64)arg) : arg)).ToArray();
             return minfo.Invoke(obj, argv);
         }
 
