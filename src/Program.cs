@@ -27,17 +27,17 @@ namespace Concat
         static void Main(string[] args)
         {
             // Relative paths, including the startup library and included files, resolve against
-            // this fixed directory.
-            Environment.CurrentDirectory = @"C:\Users\DevUser\Desktop\Concat\Concat\bin\Debug\";
+            // the program's own directory.
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
 
-            // Only prints usage; the run goes on, treating args[0] as the file and leaving the
-            // REPL off because the count is not 2.
+            // Prints usage and stops.
             if (args.Length > 2)
             {
                 Console.WriteLine(@"usage: 
     concat              - runs Concat REPL
     concat *.cct        - runs the specified Concat file
     concat *.cct -repl  - runs the specified Concat file, then the REPL");
+                return;
             }
 
             string file = null;
@@ -156,7 +156,7 @@ namespace Concat
                 // from earlier entries.
                 lines.AddRange(text.Split('\n'));
 
-                execString(ln, text, lines);
+                execString("repl", ln, text, lines);
             }
         }
 
@@ -171,19 +171,20 @@ namespace Concat
             string text = File.ReadAllText(file);
 
             // Locations from the scanner are zero-based, matching indices into this split list.
-            execString(0, text, text.Split('\n').ToList());
+            execString(file, 0, text, text.Split('\n').ToList());
         }
 
-        private static void execString(int line, string input, List<string> lines)
+        private static void execString(string file, int line, string input, List<string> lines)
         {
-            // Every input is labelled "repl", including script files, so showErrorLoc looks those
-            // lines up in the list passed in rather than rereading from disk.
-            Scanner scanner = new Scanner("repl", new StringReader(input), line);
-            parser.setScanner(scanner);
+            // REPL input is labelled "repl", so showErrorLoc looks those lines up in the list passed
+            // in; a script keeps its file name, so its words called later from the REPL show its
+            // own lines.
+            Scanner scanner = new Scanner(file, new StringReader(input), line);
 
             Term[] prog = null;
             try
             {
+                parser.setScanner(scanner);
                 prog = parser.parseAll();
             }
             catch (ScanException ex)
