@@ -97,8 +97,7 @@ namespace Concat {
         public void extendStructType (string name, string parent, string[] slots) {
             // The parent must already exist as a struct type. Otherwise the lookup or the cast
             // throws before the child is registered.
-            StructType t = new StructType(name, slots, new StructType[0]);
-            ((StructType) types[parent]).addChild(t);
+            StructType t = new StructType((StructType) types[parent], name, slots, new StructType[0]);
             
             defineType(t);
         }
@@ -115,9 +114,12 @@ namespace Concat {
         }
 
         public void defineExtendClassType (string name, string parent, DefMethodTerm[] methodTerms) {
-            // Unlike defineClassType, the protocol is built before this type is registered, so its
-            // methods can only name types that already exist.
-            ClassType t = new ClassType(name, (ClassType) types[parent], methodTerms.map(term => getMethod(term)).ToArray());
+            // As in defineClassType, the type is registered before its protocol is built, so its
+            // methods can name this class.
+            ClassType t = new ClassType(name, (ClassType) types[parent], null);
+            types[name] = t;
+
+            t.protocol = methodTerms.map(term => getMethod(term)).ToArray();
 
             defineType(t);
         }
@@ -431,9 +433,11 @@ namespace Concat {
         [DebuggerNonUserCode]
         public void forceRunCalls () {
             // Clears the re-entrancy guard so a frame queued from inside a running builtin can
-            // execute now.
+            // execute now, then gives the guard back the value it found.
+            bool wasRunning = alreadyRunning;
             alreadyRunning = false;
             runCalls();
+            alreadyRunning = wasRunning;
         }
 
         bool alreadyRunning = false;
