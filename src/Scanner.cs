@@ -106,7 +106,7 @@ namespace Concat {
         /// </summary>
         void skipBlockComment () {
             char prev1 = '\0', prev2 = '\0';
-            while (!eof && (prev1 != ']' || prev2 != '~')) {
+            while (!eof && (prev1 != '~' || prev2 != ']')) {
                 prev1 = prev2;
                 prev2 = cur;
                 next();
