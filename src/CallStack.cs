@@ -141,7 +141,7 @@ namespace Concat
             return new CallStack()
             {
                 loc = new Location(loc.file, loc.pos, loc.line, loc.col),
-                frames = new Stack<CallFrame>(frames),
+                frames = new Stack<CallFrame>(frames.Reverse()),
             };
         }
     }
