@@ -152,7 +152,7 @@ namespace Concat
         {
             // should only be called after both methods are accepted for specific types
             for (int i = 0; i < types.Length; i++)
-                if (types[i].covers(other.types[i]))
+                if (types[i] != other.types[i] && types[i].covers(other.types[i]))
                     return false;
             return true;
         }
