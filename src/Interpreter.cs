@@ -495,11 +495,18 @@ namespace Concat {
                 CallFrame cf = calls.top();
 
                 if (cf.handler != null) {
-                    // The handler receives the thrown value on the data stack. The guard is
-                    // cleared first so exec can start a new run loop.
+                    // The handler receives the thrown value on the data stack. Its frame is
+                    // pushed without running and stops its own loop; cf holds no handler while it
+                    // runs, so a raise inside it goes to the next handler out. Then cf gets its
+                    // handler back and goes on with the frames below it.
                     data.Push(e.data);
+                    Quote handler = cf.handler;
+                    cf.handler = null;
+                    exec(handler);
                     alreadyRunning = false;
-                    exec(cf.handler, true);
+                    runCalls();
+                    cf.handler = handler;
+                    runCalls();
                 }
             } finally {
                 alreadyRunning = false;

@@ -51,6 +51,19 @@ namespace Concat.Tests
         }
 
         [Fact]
+        public void RaiseInsideHandlerGoesToNextHandlerOut()
+        {
+            string output = Run(
+                "[ 1 raise 2 raise \"e\" print ] [ print ] handle\n" +
+                "[ [ 2 raise ] [ (e) \"inner\" print e print 3 raise ] handle \"q \" print ] [ (e) \" outer\" print e print \" \" print ] handle \"end\" print\n" +
+                "[ 1 raise ] [ 2 raise ] handle\n4 print\nexit\n");
+
+            Assert.StartsWith("001>> 12e002>> inner2 outer3 q end003>> \n", output);
+            Assert.Contains("This DataException was not caught by Concat code.\n", output);
+            Assert.EndsWith("004>> 4005>> ", output);
+        }
+
+        [Fact]
         public void RecursionLimit()
         {
             string output = Run("def loop [ loop ]\nloop\n1 print\nexit\n");
