@@ -50,9 +50,9 @@ namespace Concat
                     var mParams = m.GetParameters();
 
                     var returnType = m.ReturnType;
-                    // Only a direct implementation of IEnumerable<object> counts; a List<string>
-                    // qualifies through covariance, but a List<int> does not.
-                    bool returnsEnum = returnType.GetInterfaces().Contains(typeof(System.Collections.Generic.IEnumerable<object>));
+                    // Any type assignable to IEnumerable<object> counts, the interface itself too; a
+                    // List<string> qualifies through covariance, but a List<int> does not.
+                    bool returnsEnum = typeof(System.Collections.Generic.IEnumerable<object>).IsAssignableFrom(returnType);
                     if (enumerate && !returnsEnum) { throw new Exception("Method return type must implement IEnumerable<object>."); }
                     bool isVoid = returnType == typeof(void);
 

@@ -125,7 +125,7 @@ namespace Concat
         }
 
         /// <summary>
-        /// As with eq, a comparison the binder rejects yields false.
+        /// As with eq, a comparison the binder rejects counts as unequal, so it yields true.
         /// </summary>
         public bool neq(dynamic left, dynamic right)
         {
@@ -133,7 +133,7 @@ namespace Concat
             {
                 return left != right;
             }
-            catch { return false; }
+            catch { return true; }
         }
 
         [BuiltinRename("nil?")]

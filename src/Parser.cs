@@ -84,6 +84,8 @@ namespace Concat
                         break;
                     }
                     newTerm = parser.parse();
+                    if (newTerm == null)
+                        throw new ExpectedCurlyBracketException(parser.cur);
                     terms.Add(newTerm);
                 }
                 QuoteTerm quote = new QuoteTerm(token.loc, new string[0], terms.ToArray());
@@ -383,6 +385,8 @@ namespace Concat
                 next();
                 while (cur.text != "}")
                 {
+                    if (cur is EOFToken)
+                        throw new ExpectedCurlyBracketException(cur);
                     memberNames.Add(cur.text);
                     next();
                 }

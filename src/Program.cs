@@ -141,6 +141,9 @@ namespace Concat
                 int ln = line-1;
                 write(colors[PROMPT], line.ToString("000") + ">> ");
                 string text = Console.ReadLine();
+                // The end of standard input ends the REPL, as exit does.
+                if (text == null)
+                    return;
                 line++;
                 // A trailing backslash continues the entry; it is replaced by a newline so the
                 // scanner sees real line breaks and locations line up with lines.

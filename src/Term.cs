@@ -142,12 +142,13 @@ namespace Concat
         }
 
         /// <summary>
-        /// Gathers closure variables from every term of every protocol method body.
+        /// Gathers closure variables from every term of every protocol method body; a protocol
+        /// method declared without a body adds none.
         /// </summary>
         public override HashSet<string> closureVars(HashSet<string> vars)
         {
             return Util.combine(Util.map(protocol,
-                method => Util.combine(Util.map(method.def, term => term.closureVars(vars)))));
+                method => Util.combine(Util.map(method.def ?? new Term[0], term => term.closureVars(vars)))));
         }
     }
 
@@ -167,7 +168,7 @@ namespace Concat
         public override HashSet<string> closureVars(HashSet<string> vars)
         {
             return Util.combine(Util.map(protocol,
-                method => Util.combine(Util.map(method.def, term => term.closureVars(vars)))));
+                method => Util.combine(Util.map(method.def ?? new Term[0], term => term.closureVars(vars)))));
         }
     }
 

@@ -100,7 +100,7 @@ namespace Concat
         // this just linearizes stuff over a ManualResetEvent
         public static void waitEvent(this IHasEvent ihe, Action beforeWait)
         {
-            var mre = new System.Threading.ManualResetEvent(false);
+            using var mre = new System.Threading.ManualResetEvent(false);
             // The callback is registered before beforeWait runs, so an event fired by beforeWait
             // itself is not missed.
             ihe.addCallback(() => mre.Set());

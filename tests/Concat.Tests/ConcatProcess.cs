@@ -58,10 +58,10 @@ namespace Concat.Tests
                 var error = process.StandardError.ReadToEndAsync();
                 process.StandardInput.Write(input);
                 process.StandardInput.Close();
-                string output = process.StandardOutput.ReadToEnd();
+                var output = process.StandardOutput.ReadToEndAsync();
                 if (!process.WaitForExit(60000))
                     process.Kill(true);
-                return (output + error.Result).Replace("\r\n", "\n");
+                return (output.Result + error.Result).Replace("\r\n", "\n");
             }
         }
     }

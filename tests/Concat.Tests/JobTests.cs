@@ -30,6 +30,8 @@ namespace Concat.Tests
                 "Not enough values on stack to call word at repl, line 5, col 16.\n" +
                 "Stack trace:\n  in main at repl, line 5, col 16\n" +
                 "006>> 001>> ", output);
+            // The end of standard input ends the REPL, as exit does.
+            Assert.Equal("001>> 1002>> ", Run("1 print\n"));
         }
 
         [Fact]
@@ -105,10 +107,10 @@ namespace Concat.Tests
                 "7 2 - print \" \" print 3 4 * print \" \" print 7 2 / print \" \" print 1.5 0.5 + print \" \" print " +
                 "1 2.5 * print \" \" print \"ab\" \"cd\" + print \"\\n\" print\n" +
                 "1 2 < print 2 2 <= print 1 2 > print 2 2 >= print \"\\n\" print\n" +
-                "1 1 eq print \"a\" \"b\" eq print 1 \"a\" eq print 1 2 neq print 1 2 < not print\n" +
+                "1 1 eq print \"a\" \"b\" eq print 1 \"a\" eq print 1 2 neq print 1 \"a\" neq print 1 2 < not print\n" +
                 "struct p { a }\n<p> a>> nil? print 0 nil? print\n");
 
-            Assert.Equal("5 12 3 2 2.5 abcd\nTrueTrueFalseTrue\nTrueFalseFalseTrueFalseTrueFalse", output);
+            Assert.Equal("5 12 3 2 2.5 abcd\nTrueTrueFalseTrue\nTrueFalseFalseTrueTrueFalseTrueFalse", output);
         }
 
         [Fact]
@@ -161,9 +163,10 @@ namespace Concat.Tests
                 "<circle> is-shape? print \" \" print\n" +
                 "method { c circle } who [ \"circle\" print ]\n" +
                 "method { s shape } who [ \"shape\" print ]\n" +
-                "<circle> who <circle> |shape| who\n");
+                "<circle> who <circle> |shape| who\n" +
+                "[ class solid { { _ solid } volume } ] apply [ extend-class shape polygon { { _ polygon } sides } ] apply \" ok\" print\n");
 
-            Assert.Equal("12cm 9m True circleshape", output);
+            Assert.Equal("12cm 9m True circleshape ok", output);
         }
 
         [Fact]

@@ -37,7 +37,7 @@ namespace Concat.Tests
         [Fact]
         public void ReplReportsScanParseAndUncaughtErrorsAndGoesOn()
         {
-            string output = Run("1 raise\n\"abc\n1 \"abc\n[ 1\n2 print\nexit\n");
+            string output = Run("1 raise\n\"abc\n1 \"abc\n[ 1\n{ 1\nclass-member s { a\n2 print\nexit\n");
 
             Assert.Equal(
                 "001>> \n" +
@@ -47,7 +47,9 @@ namespace Concat.Tests
                 "002>> Undelimited string starting at repl, line 2, col 1.\n" +
                 "003>> Undelimited string starting at repl, line 3, col 3.\n" +
                 "004>> Mismatched bracket starting at repl, line 4, col 1.\n" +
-                "005>> 2006>> ", output);
+                "005>> Expected curly bracket at repl, line 5, col 3.\n" +
+                "006>> Expected curly bracket at repl, line 6, col 18.\n" +
+                "007>> 2008>> ", output);
         }
 
         [Fact]
