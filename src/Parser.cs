@@ -400,7 +400,7 @@ namespace Concat
 
         /// <summary>
         /// Parses "(formals) {p type}... name" and then, when hasQuote is set, a "[ ... ]" body.
-        /// Without a body, both bodyLoc and def are null.
+        /// Without a body, bodyLoc is null and def is empty.
         /// </summary>
         DefMethodTerm parseMethod(Location loc, bool hasQuote)
         {
@@ -444,8 +444,8 @@ namespace Concat
             }
             else
             {
-                // exactly the same except for body loc (there will be none)
-                return new DefMethodTerm(formals, types.ToArray(), paramNames.ToArray(), name2, null, loc, null);
+                // exactly the same except for body loc (there will be none) and an empty body
+                return new DefMethodTerm(formals, types.ToArray(), paramNames.ToArray(), name2, null, loc);
             }
         }
 

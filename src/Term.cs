@@ -70,7 +70,7 @@ namespace Concat
         public DefMethodTerm(string[] formals, string[] types, string[] paramNames, string name, Location bodyLoc, Location loc, params Term[] def)
             : base(loc)
         {
-            // Unlike DefTerm, formals are stored as given. The parser passes a null body for
+            // Unlike DefTerm, formals are stored as given. The parser passes an empty body for
             // protocol methods declared inside a class.
             this.formals = formals;
             this.types = types;
@@ -142,13 +142,12 @@ namespace Concat
         }
 
         /// <summary>
-        /// Gathers closure variables from every term of every protocol method body; a protocol
-        /// method declared without a body adds none.
+        /// Gathers closure variables from every term of every protocol method body.
         /// </summary>
         public override HashSet<string> closureVars(HashSet<string> vars)
         {
             return Util.combine(Util.map(protocol,
-                method => Util.combine(Util.map(method.def ?? new Term[0], term => term.closureVars(vars)))));
+                method => Util.combine(Util.map(method.def, term => term.closureVars(vars)))));
         }
     }
 
@@ -168,7 +167,7 @@ namespace Concat
         public override HashSet<string> closureVars(HashSet<string> vars)
         {
             return Util.combine(Util.map(protocol,
-                method => Util.combine(Util.map(method.def ?? new Term[0], term => term.closureVars(vars)))));
+                method => Util.combine(Util.map(method.def, term => term.closureVars(vars)))));
         }
     }
 
