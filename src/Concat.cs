@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics;
-using System.Threading;
 
 namespace Concat
 {
@@ -21,46 +20,7 @@ namespace Concat
         private Dictionary<string, Word> dynamicVocab;
         private HashSet<string> ignoredDynamics;
         public Quote handler;
-        private Action de;
-        public event Action OnReturn
-        {
-            // Lock-free add. If another thread replaces de between the read and the exchange,
-            // CompareExchange returns the newer list and the loop retries, so no concurrent
-            // subscription is lost.
-            add
-            {
-                Action a = de;
-                Action b;
-
-                do
-                {
-                    b = a;
-
-                    Action c = (Action)Delegate.Combine(b, value);
-
-                    a = Interlocked.CompareExchange(ref de, c, b);
-                }
-                while(a != b);
-            }
-
-            // Same retry loop as add, so concurrent removals and additions never overwrite each
-            // other.
-            remove
-            {
-                Action a = de;
-                Action b;
-
-                do
-                {
-                    b = a;
-
-                    Action c = (Action)Delegate.Remove(b, value);
-
-                    a = Interlocked.CompareExchange(ref de, c, b);
-                }
-                while(a != b);
-            }
-        }
+        public event Action OnReturn;
 
         public bool stopExecution = false;
 
@@ -84,11 +44,11 @@ namespace Concat
 
         public void ret()
         {
-            // de is null until a callback has been added. Callbacks run once per call in the order
-            // they were added. They are not cleared, so calling ret twice runs them again.
-            if(de != null)
+            // OnReturn is null until a callback has been added. Callbacks run once per call in the
+            // order they were added. They are not cleared, so calling ret twice runs them again.
+            if(OnReturn != null)
             {
-                de();
+                OnReturn();
             }
         }
 
