@@ -52,7 +52,7 @@ namespace Concat
                     var returnType = m.ReturnType;
                     // Any type assignable to IEnumerable<object> counts, the interface itself too; a
                     // List<string> qualifies through covariance, but a List<int> does not.
-                    bool returnsEnum = typeof(System.Collections.Generic.IEnumerable<object>).IsAssignableFrom(returnType);
+                    bool returnsEnum = typeof(IEnumerable<object>).IsAssignableFrom(returnType);
                     if (enumerate && !returnsEnum) { throw new Exception("Method return type must implement IEnumerable<object>."); }
                     bool isVoid = returnType == typeof(void);
 

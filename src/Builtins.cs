@@ -368,7 +368,7 @@ namespace Concat
             var argTypes = Util.map(Util.map(args, (dynamic arg) => ((object)arg).GetType()),
                                     (Type type) => type == typeof(Int64) ? typeof(int) : type).ToArray();
 
-            MethodInfo minfo = ((object)obj).GetType().GetMethod(message.sym, argTypes);
+            MethodInfo minfo = obj.GetType().GetMethod(message.sym, argTypes);
 
             var argv = (Util.map(args, (dynamic arg) => ((object)arg).GetType() == typeof(Int64) ? (object)(int)((Int64)arg) : arg)).ToArray();
             return minfo.Invoke(obj, argv);
@@ -377,25 +377,25 @@ namespace Concat
         [BuiltinRename("get-prop")]
         public dynamic get_prop(object obj, Symbol prop)
         {
-            return ((object)obj).GetType().GetProperty(prop.sym).GetGetMethod().Invoke(obj, new object[] { });
+            return obj.GetType().GetProperty(prop.sym).GetGetMethod().Invoke(obj, new object[] { });
         }
 
         [BuiltinRename("set-prop")]
         public void set_prop(object obj, object val, Symbol prop)
         {
-            ((object)obj).GetType().GetProperty(prop.sym).GetSetMethod().Invoke(obj, new object[] { val });
+            obj.GetType().GetProperty(prop.sym).GetSetMethod().Invoke(obj, new object[] { val });
         }
 
         [BuiltinRename("get-field")]
         public dynamic get_field(object obj, Symbol prop)
         {
-            return ((object)obj).GetType().GetField(prop.sym).GetValue(obj);
+            return obj.GetType().GetField(prop.sym).GetValue(obj);
         }
 
         [BuiltinRename("set-field")]
         public void set_field(object obj, object val, Symbol prop)
         {
-            ((object)obj).GetType().GetField(prop.sym).SetValue(obj, val);
+            obj.GetType().GetField(prop.sym).SetValue(obj, val);
         }
 
         /// <summary>
@@ -404,7 +404,7 @@ namespace Concat
         [BuiltinRename("get-indexer")]
         public dynamic get_indexer(object obj, IEnumerable<dynamic> args, Symbol indexer)
         {
-            return ((object)obj).GetType().GetProperty(indexer.sym).GetGetMethod().Invoke(obj, args.ToArray());
+            return obj.GetType().GetProperty(indexer.sym).GetGetMethod().Invoke(obj, args.ToArray());
         }
 
         /// <summary>
@@ -414,7 +414,7 @@ namespace Concat
         [BuiltinRename("set-indexer")]
         public dynamic set_indexer(object obj, IEnumerable<dynamic> args, Symbol indexer)
         {
-            return ((object)obj).GetType().GetProperty(indexer.sym).GetSetMethod().Invoke(obj, args.ToArray());
+            return obj.GetType().GetProperty(indexer.sym).GetSetMethod().Invoke(obj, args.ToArray());
         }
 
         /// <summary>
@@ -429,7 +429,7 @@ namespace Concat
                 var sobj = (StructObject)obj;
                 return sobj.slots[prop.sym];
             }
-            else return ((object)obj).GetType().GetField(prop.sym).GetValue(obj);
+            else return obj.GetType().GetField(prop.sym).GetValue(obj);
         }
 
         /// <summary>
@@ -446,7 +446,7 @@ namespace Concat
             }
             else
             {
-                ((object)obj).GetType().GetField(prop.sym).SetValue(obj, val);
+                obj.GetType().GetField(prop.sym).SetValue(obj, val);
                 return obj;
             }
         }

@@ -153,7 +153,7 @@ namespace Concat
         public ConcatType getType()
         {
             // A non-null effectiveType takes precedence over the declared struct type.
-            return (ConcatType)effectiveType ?? type;
+            return effectiveType ?? type;
         }
     }
 }

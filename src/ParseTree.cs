@@ -31,7 +31,7 @@ namespace Concat {
         /// </summary>
         public override bool coversNotEqual (ConcatType other) {
             if (other is ClassType) {
-                return children.Contains(other) || children.exists(child => child.covers((ClassType) other));
+                return children.Contains(other) || children.exists(child => child.covers(other));
             } else {
                 return members.Contains(other) || members.exists(member => member.covers((StructType) other));
             }
@@ -84,7 +84,7 @@ namespace Concat {
         public LiteralTerm(Location loc) : base(loc) {
         }
 
-        public override System.Collections.Generic.HashSet<string> closureVars(System.Collections.Generic.HashSet<string> vars) {
+        public override HashSet<string> closureVars(HashSet<string> vars) {
             return new HashSet<string>();
         }
     }
@@ -175,7 +175,7 @@ namespace Concat {
             return str(formals, terms);
         }
 
-        public override System.Collections.Generic.HashSet<string> closureVars(System.Collections.Generic.HashSet<string> vars) {
+        public override HashSet<string> closureVars(HashSet<string> vars) {
             return Util.combine(terms.map(term => term.closureVars(vars)));
         }
     }
@@ -191,7 +191,7 @@ namespace Concat {
             return ident;
         }
 
-        public override System.Collections.Generic.HashSet<string> closureVars(System.Collections.Generic.HashSet<string> vars) {
+        public override HashSet<string> closureVars(HashSet<string> vars) {
             if (vars.Contains(ident)) {
                 return new HashSet<string>(new string[] { ident });
             } else {

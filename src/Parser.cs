@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 
-using Location = Concat.Location;
-
 namespace Concat
 {
     class Parser
