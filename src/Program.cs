@@ -79,7 +79,7 @@ namespace Concat
 
             if (isRepl)
             {
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < names.Length; i++)
                 {
                     // Copies the loop variable so each closure sets its own slot rather than the
                     // final value of i.
