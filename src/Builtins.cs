@@ -282,20 +282,20 @@ namespace Concat
             Util.waitEvent(interpreter.exec(quote, false, true),
                     () => interpreter.forceRunCalls());
             int new_s = interpreter.stackSize();
-            int items = new_s - old_s;
+            int count = new_s - old_s;
 
             // If the quote consumed more values than it pushed, the result is an empty list and
             // the consumed values are not restored.
-            if (items < 0) return new List<dynamic>();
+            if (count < 0) return new List<dynamic>();
 
-            dynamic[] _items = new dynamic[items];
+            dynamic[] items = new dynamic[count];
 
             // The items are popped into the array from its end backwards, so the list keeps the
             // order in which they were pushed.
-            while ((--items) >= 0)
-                _items[items] = interpreter.pop();
+            while ((--count) >= 0)
+                items[count] = interpreter.pop();
 
-            return new List<dynamic>(_items);
+            return new List<dynamic>(items);
         }
 
         public List<dynamic> nil()

@@ -430,7 +430,7 @@ namespace Concat
 
             if (!(cur is IdentToken))
                 throw new MissingNameException(cur);
-            string name2 = ((IdentToken)cur).ident;
+            string name = ((IdentToken)cur).ident;
 
             next();
 
@@ -438,12 +438,12 @@ namespace Concat
             {
                 if (!(cur is LeftBracketToken))
                     throw new MissingBodyException(cur);
-                return new DefMethodTerm(formals, types.ToArray(), paramNames.ToArray(), name2, loc, parseQuote(cur, false));
+                return new DefMethodTerm(formals, types.ToArray(), paramNames.ToArray(), name, loc, parseQuote(cur, false));
             }
             else
             {
                 // exactly the same except for body loc (there will be none) and an empty body
-                return new DefMethodTerm(formals, types.ToArray(), paramNames.ToArray(), name2, null, loc);
+                return new DefMethodTerm(formals, types.ToArray(), paramNames.ToArray(), name, null, loc);
             }
         }
 

@@ -38,9 +38,9 @@ namespace Concat
             parent.addChild(this);
 
             // append parent's fields after this type's own fields
-            var blank = new List<string>(this.slots);
-            blank.AddRange(parent.slots);
-            this.slots = blank.ToArray();
+            var allSlots = new List<string>(this.slots);
+            allSlots.AddRange(parent.slots);
+            this.slots = allSlots.ToArray();
         }
 
         public void addChild(StructType child)

@@ -47,12 +47,11 @@ namespace Concat
         }
         public static IEnumerable<T> interleave<T>(this IEnumerable<T> values, T between)
         {
-            // Despite its name, the flag turns true after the first element, so the separator goes
-            // before every element but the first.
-            bool first = false;
+            // The separator goes before every element but the first.
+            bool pastFirst = false;
             foreach (var v in values)
             {
-                if (!first) { first = true; }
+                if (!pastFirst) { pastFirst = true; }
                 else yield return between;
                 yield return v;
             }
