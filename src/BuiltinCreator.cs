@@ -62,9 +62,6 @@ namespace Concat
                     foreach (var param in mParams)
                         { if (param.IsIn || param.IsOptional || param.IsOut) { throw new Exception("Parameter modifiers are not allowed, method '" + name + "'."); } }
 
-                    // Each word's closure captures its own copy of the method rather than the loop
-                    // variable.
-                    var methodCopy = m;
                     var bw =
                         new BuiltinWord (
                             mParams.map(param => param.Name).ToArray(),
@@ -72,7 +69,7 @@ namespace Concat
                             args => {
                                 try
                                 {
-                                    object result = methodCopy.Invoke(host, args);
+                                    object result = m.Invoke(host, args);
                                     if (enumerate) { return ((IEnumerable<object>)result).ToArray(); }
                                     // Void methods push nothing, so the word leaves the stack
                                     // unchanged apart from its consumed arguments.
