@@ -86,8 +86,7 @@ namespace Concat {
 
         [DebuggerNonUserCode]
         bool genericEnd (char c) {
-            // Tests the field cur and ignores its argument.
-            return eof || cur == '[' || cur == ']' || cur == '(' || cur == ')' || cur == '"' || whitespace(cur);
+            return eof || c == '[' || c == ']' || c == '(' || c == ')' || c == '"' || whitespace(c);
         }
 
         /// <summary>
